@@ -142,13 +142,12 @@ namespace PELSATOR
 
                     for (int i = 0; i < variablesList.Length; i++)
                     {
-                        // The first pair is added without the duplicate check or the '*' to ','
-                        // restore. A repeated first name is therefore not logged as a duplicate
-                        // like later ones are.
+                        // The first pair is added without the duplicate check. A repeated first
+                        // name is therefore not logged as a duplicate like later ones are.
                         if (i == 0)
                         {
                             //This is a special case we will just grab both varables for the fist pair
-                            myVars.Add(variablesList[i], variablesList[i + 1]);
+                            myVars.Add(variablesList[i], variablesList[i + 1].Replace("*", ","));
                         }
                         else if (i % 2 == 0)
                         {
