@@ -357,9 +357,8 @@ namespace PELSATOR
                                     Config.InstallationType.Installation))
                                 try
                                 {
-                                    // This overwrites the SI Router result, so the reported value
-                                    // reflects only MCService whenever that step runs.
-                                    isSuccess = mcService.Success;
+                                    // Both services must succeed for the step to succeed.
+                                    isSuccess &= mcService.Success;
                                 }
                                 finally { }
                         }
@@ -413,11 +412,10 @@ namespace PELSATOR
                             new InstallMCService(logger,
                             appDirectory, dataDirectory, configType, Config.InstallationType.UnInstall))
                         {
-                            // The SI Router result is overwritten here. Only the MCService outcome
-                            // is reported, while both are logged.
-                            isSuccess = mcService.Success;
+                            // Both uninstalls must succeed for the step to succeed.
+                            isSuccess &= mcService.Success;
 
-                            if (isSuccess)
+                            if (mcService.Success)
                             {
                                 logger.Info("Un-Installed MCService");
                             }

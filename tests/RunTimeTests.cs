@@ -125,6 +125,14 @@ namespace MCBridge.Tests
         }
 
         [Fact]
+        public void InstallServicesFailsWhenSIRouterDoesNotStart()
+        {
+            File.Delete(Path.Combine(app, "SIRouter.exe"));
+            Assert.EndsWith(",INSTALLSERVICES,\"False\"", Execute(Variables(), "Run INSTALLSERVICES"));
+            Assert.Equal("RUNNING", ServiceState("MCService"));
+        }
+
+        [Fact]
         public void SecondInstallStartsTheRunningServices()
         {
             Execute(Variables(), "Run INSTALLSERVICES");
@@ -139,6 +147,10 @@ namespace MCBridge.Tests
             Assert.EndsWith(",UNINSTALLSERVICES,\"True\"", Execute(Variables(), "Run UNINSTALLSERVICES"));
             Assert.Null(ServiceState("SIRouter"));
             Assert.Null(ServiceState("MCService"));
+
+            Execute(Variables(), "Run INSTALLSERVICES");
+            File.Delete(Path.Combine(windows, "Services", "SIRouter"));
+            Assert.EndsWith(",UNINSTALLSERVICES,\"False\"", Execute(Variables(), "Run UNINSTALLSERVICES"));
         }
 
         [Fact]
