@@ -125,7 +125,7 @@ namespace PELSATOR
                     }
 
                 }
-                string variablesboll = new string(varChars);
+                string maskedVariables = new string(varChars);
 
 
                 //Extract the variables
@@ -134,7 +134,7 @@ namespace PELSATOR
                 {
                     // The list alternates name, value, name, value. Names sit at even indexes and
                     // the value at the next odd index.
-                    string[] variablesList = variablesboll.Split(',');
+                    string[] variablesList = maskedVariables.Split(',');
 
                     // When variables has no comma, IndexOf gives -1 and Substring throws. The
                     // catch below then logs it and leaves myVars empty.
