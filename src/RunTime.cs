@@ -179,19 +179,19 @@ namespace PELSATOR
                 }
 
                 //passedVariable Name
-                string var1Name = state.Trim().Split(' ').LastOrDefault().Trim(new Char[] { '"' }).Trim();
+                string passedVariableName = state.Trim().Split(' ').LastOrDefault().Trim(new Char[] { '"' }).Trim();
 
                 //passed variable Value
-                string var1Value = string.Empty;
+                string passedVariableValue = string.Empty;
                 // Lookups use upper case, so the incoming variable names must already be upper
-                // case to match. When the name is missing, var1Value is null.
-                myVars.TryGetValue(var1Name.ToUpper(), out var1Value);
+                // case to match. When the name is missing, passedVariableValue is null.
+                myVars.TryGetValue(passedVariableName.ToUpper(), out passedVariableValue);
 
-                logger.Info("Passed Variable Name = [{0}]", var1Name);
-                logger.Info("Passed Variable Value = [{0}]", var1Value);
+                logger.Info("Passed Variable Name = [{0}]", passedVariableName);
+                logger.Info("Passed Variable Value = [{0}]", passedVariableValue);
                
                 
-                var1Name = var1Name.ToUpper();
+                passedVariableName = passedVariableName.ToUpper();
 
                 ////Set Application Directory                
                 string appDirectory = "";
@@ -237,7 +237,7 @@ namespace PELSATOR
                 logger.Info("NewLicenceCode = [{0}]", newLicence);
                 ////Select the proper method base on the variable name.
 
-                switch (var1Name)
+                switch (passedVariableName)
                 {
                     #region MCBridgeLicenceCheck
                     case "MCBRIDGELICENCECHECK":
