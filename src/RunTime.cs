@@ -299,11 +299,9 @@ namespace PELSATOR
                         // disposal.
                         using (SetPermissions setPermissions = new SetPermissions(appDirectory,                             
                             isWin64bit, logger))
-                            try
-                            {
-                                myVars["SETPERMISSIONS"] = setPermissions.Success.ToString();
-                            }
-                            finally { }
+                        {
+                            myVars["SETPERMISSIONS"] = setPermissions.Success.ToString();
+                        }
                         break;
 
                     #endregion Setting Permissions
@@ -335,11 +333,9 @@ namespace PELSATOR
                         using (InstallSIRouter siRouter =
                                 new InstallSIRouter(logger, appDirectory, dataDirectory,configType,
                                     Config.InstallationType.Installation))
-                            try
-                            {
-                                isSuccess = siRouter.Success;
-                            }
-                            finally { }
+                        {
+                            isSuccess = siRouter.Success;
+                        }
 
                         #endregion SIRouter
                         #region MCService
@@ -355,12 +351,10 @@ namespace PELSATOR
                             using (InstallMCService mcService =
                                 new InstallMCService(logger, appDirectory,dataDirectory, configType,
                                     Config.InstallationType.Installation))
-                                try
-                                {
-                                    // Both services must succeed for the step to succeed.
-                                    isSuccess &= mcService.Success;
-                                }
-                                finally { }
+                            {
+                                // Both services must succeed for the step to succeed.
+                                isSuccess &= mcService.Success;
+                            }
                         }
                         #endregion MCService
 
